@@ -46,7 +46,8 @@ internal static class Program
             var configuration = Settings.Load();
             // The trust public key is an embedded resource stored as hex text.
             using var keyStream = new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("TrustKey")!);
-            using var store = new TrustStore(Settings.DataDirectory, configuration.InstallationId, Convert.FromHexString(keyStream.ReadToEnd().Trim()));
+            var trustKey = keyStream.ReadToEnd().Trim();
+            using var store = new TrustStore(Settings.DataDirectory, configuration.InstallationId, trustKey == "UNPROVISIONED" ? [] : Convert.FromHexString(trustKey));
             var cacheLines = new List<string>();
             store.Load(cacheLines.Add);
             store.SyncAsync([syncIp], cacheLines.Add).GetAwaiter().GetResult();

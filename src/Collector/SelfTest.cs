@@ -415,15 +415,15 @@ internal static class SelfTest
         public bool GetPower()
         {
             DeviceInfoChanged?.Invoke(this, new ReaderDeviceInfo(
-                "SIMULATED", "1.0", 1, PowerDbm: 20, MinimumPowerDbm: 10,
-                MaximumPowerDbm: 30, PowerNotification: "simulé"));
+                "SIMULATED", "1.0", 1, PowerDbm: 20, PowerMinimumDbm: 10,
+                PowerMaximumDbm: 30, PowerFormat: "simulé"));
             return true;
         }
         public bool SetPower(int dbm)
         {
             DeviceInfoChanged?.Invoke(this, new ReaderDeviceInfo(
-                "SIMULATED", "1.0", 1, PowerDbm: dbm, MinimumPowerDbm: 10,
-                MaximumPowerDbm: 30, PowerNotification: "simulé"));
+                "SIMULATED", "1.0", 1, PowerDbm: dbm, PowerMinimumDbm: 10,
+                PowerMaximumDbm: 30, PowerFormat: "simulé"));
             return true;
         }
         private byte region = 4;
@@ -445,7 +445,7 @@ internal static class SelfTest
         {
             DeviceInfoChanged?.Invoke(this, new ReaderDeviceInfo(
                 "SIMULATED", "1.0", 1, ModulationMode: modulation,
-                ModulationNotification: "simulé"));
+                ModulationDetails: "simulé"));
             return true;
         }
         public bool SetModulation(byte mode)
@@ -453,7 +453,7 @@ internal static class SelfTest
             modulation = mode;
             DeviceInfoChanged?.Invoke(this, new ReaderDeviceInfo(
                 "SIMULATED", "1.0", 1, ModulationMode: modulation,
-                ModulationNotification: "simulé"));
+                ModulationDetails: "simulé"));
             return true;
         }
         public void Dispose() => Disconnect();

@@ -70,7 +70,7 @@ sealed class TrustStore:IDisposable
     /// Expiry and creation time are rechecked on every call, so a licence lapses without a sync.
     /// </summary>
     public bool Authorized(string hardware){var current=Volatile.Read(ref license);return current is not null&&current.InstallationId==installation&&current.ExpiresAt>DateTimeOffset.UtcNow&&current.CreatedAt<=DateTimeOffset.UtcNow.AddMinutes(5)&&current.Features.Contains("collector")&&!String.IsNullOrEmpty(hardware)&&current.Readers.Contains(hardware,StringComparer.Ordinal);}
-    public async Task SyncAsync(string[] readers,Action<string> log,CancellationToken ct)
+    public async Task SyncAsync(string[] readers,Action<string> log,CancellationToken ct=default)
     {
         // Serialises syncs, because the etag, catalog and licence are shared between them.
         await sync.WaitAsync(ct);

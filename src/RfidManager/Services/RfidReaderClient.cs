@@ -9,7 +9,7 @@ namespace Peldevik.RfidManager.Services;
 /// <summary>
 /// Client TCP pour lecteur ADRcp.
 /// </summary>
-internal sealed class RfidReaderClient : IDisposable
+internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
 {
     /// <summary>
     /// Serialises writes on the socket; packet building and tracing happen outside the lock.
@@ -490,7 +490,7 @@ internal sealed class RfidReaderClient : IDisposable
 
     private void ThrowIfDisposed()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_disposed) throw new ObjectDisposedException(GetType().FullName);
     }
 
     public void Dispose()
