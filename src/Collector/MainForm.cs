@@ -134,11 +134,12 @@ private void Log(string message){string line=$"{DateTime.Now:HH:mm:ss}  {message
 Ui(()=>{if(journal.TextLength>50000)journal.Text=journal.Text[^20000..];journal.AppendText(line+Environment.NewLine);});}
 /// <summary>
 /// Closing is done in two passes: the first cancels the close, tears down and sets closing, then
-/// calls Close() again, which returns early and lets the form close. Declining the prompt leaves
+/// re-enables the form (Mono ignores Close() on a disabled form) and calls Close() again, which
+/// returns early and lets the form close. Declining the prompt leaves
 /// e.Cancel set, so the window stays open. cts is cancelled before syncTask is awaited so
 /// PeriodicSync can leave its delay.
 /// </summary>
-private async void OnClosing(object? sender,FormClosingEventArgs e){if(closing)return;e.Cancel=true;if(race.Active&&MessageBox.Show(this,"Une course est active. Quitter arrêtera la collecte. Continuer ?",Text,MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;closing=true;Enabled=false;timer.Stop();settings.Save();cts.Cancel();if(readers is not null)await readers.DisposeAsync();if(manualTrigger is not null)await manualTrigger.DisposeAsync();if(decoder is not null)await decoder.DisposeAsync();if(syncTask is not null)await syncTask;race.Dispose();beeper.Dispose();trust.Dispose();tray.Visible=false;tray.Dispose();timer.Dispose();cts.Dispose();Close();}
+private async void OnClosing(object? sender,FormClosingEventArgs e){if(closing)return;e.Cancel=true;if(race.Active&&MessageBox.Show(this,"Une course est active. Quitter arrêtera la collecte. Continuer ?",Text,MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;closing=true;Enabled=false;timer.Stop();settings.Save();cts.Cancel();if(readers is not null)await readers.DisposeAsync();if(manualTrigger is not null)await manualTrigger.DisposeAsync();if(decoder is not null)await decoder.DisposeAsync();if(syncTask is not null)await syncTask;race.Dispose();beeper.Dispose();trust.Dispose();tray.Visible=false;tray.Dispose();timer.Dispose();cts.Dispose();Enabled=true;Close();}
 private async Task ConnectReaders(){if(readers is not null)return;settings.Save();readers=new(settings,race,Log,null,null,RequestSync);await Task.CompletedTask;}
 /// <summary>
 /// The field is cleared before disposal so other code sees no readers at once.
