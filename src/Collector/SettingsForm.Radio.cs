@@ -116,9 +116,9 @@ internal sealed partial class SettingsForm
             modulationStatus[index].Text = "Application…"; modulationStatus[index].ForeColor = Color.Silver;
             var actual = await readers.SetModulationAsync(index, 0, closing.Token);
             var details = readers.Snapshot()[index].ModulationDetails;
-            modulationStatus[index].Text = $"Confirmé : {RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
-            modulationStatus[index].ForeColor = Color.LightGreen;
-            log?.Invoke(settings.Readers[index].Name + " : mode Haute sensibilité confirmé.");
+            modulationStatus[index].Text = (actual == 0 ? "Confirmé : " : "Non confirmé : ") + $"{RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
+            modulationStatus[index].ForeColor = actual == 0 ? Color.LightGreen : Color.Gold;
+            log?.Invoke(settings.Readers[index].Name + (actual == 0 ? " : mode Haute sensibilité confirmé." : $" : mode Haute sensibilité non confirmé, le lecteur indique 0x{actual:X2}."));
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) when (exception is not OperationCanceledException)

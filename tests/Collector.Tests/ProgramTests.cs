@@ -83,16 +83,14 @@ public class ProgramTests : IDisposable
         var log = Path.Combine(home, "data", "PELDEVIK", "RFID Collector", "collector.log");
         using var process = Start();
         var text = "";
-        for (int i = 0; i < 300 && !text.Contains("Vérification des mises à jour indisponible"); i++)
+        // The start-up steps log in no fixed order (the catalogue sync may finish last), so the test waits for all of them.
+        var expected = new[] { "Elite : écoute 2030 → 127.0.0.1:3030 / STA", "Catalogue hors ligne", "CONTACTEUR MANUEL", "Horloge : vérification indisponible", "Vérification des mises à jour indisponible" };
+        for (int i = 0; i < 300 && !expected.All(text.Contains); i++)
         {
             await Task.Delay(100);
             if (System.IO.File.Exists(log)) using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) text = reader.ReadToEnd();
         }
         process.Kill();
-        Assert.Contains("Elite : écoute 2030 → 127.0.0.1:3030 / STA", text);
-        Assert.Contains("Catalogue hors ligne", text);
-        Assert.Contains("CONTACTEUR MANUEL", text);
-        Assert.Contains("Horloge : vérification indisponible", text);
-        Assert.Contains("Vérification des mises à jour indisponible", text);
+        foreach (var line in expected) Assert.Contains(line, text);
     }
 }

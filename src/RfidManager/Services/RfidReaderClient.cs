@@ -34,6 +34,11 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
     private int? _modulationMode;
     private string? _modulationDetails;
     private int? _workMode;
+    /// <summary>
+    /// Set while a SetWorkMode reply is awaited, so the base parameter query after connecting,
+    /// which has the same reply code, is not reported as a mode change.
+    /// </summary>
+    private bool _workModeRequested;
 
     public event EventHandler<ReaderStatus>? StatusChanged;
     public event EventHandler<TagObservation>? TagRead;
@@ -114,7 +119,7 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
         Send(new ProtocolPacket(_rcp.Address, 0x81, 0x32));
 
     public bool SetWorkMode(bool autonomous) =>
-        Send(new ProtocolPacket(_rcp.Address, 0x81, 0x31,
+        _workModeRequested = Send(new ProtocolPacket(_rcp.Address, 0x81, 0x31,
             [0x01, autonomous ? (byte)0x01 : (byte)0x00]));
 
     public bool InventoryOnce() =>
@@ -210,7 +215,9 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
     {
         // Returns false without throwing when disconnected, so the automatic queries chained from
         // replies stop quietly after a drop.
-        if (_sio?.bConnected != true)
+        // The session is read once: Disconnect on another thread may clear _sio after the check.
+        var sio = _sio;
+        if (sio?.bConnected != true)
         {
             StatusChanged?.Invoke(this, new ReaderStatus(false, "Lecteur non connecté.", true));
             return false;
@@ -221,7 +228,7 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
 
         lock (_sendLock)
         {
-            return _sio.Send(bytes);
+            return sio.Send(bytes);
         }
     }
 
@@ -282,6 +289,8 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
                     // The work mode is the second payload byte.
                     if (packet.Payload?.Length > 1) _workMode = packet.Payload[1];
                     PublishDeviceInfo();
+                    if (!_workModeRequested) break;
+                    _workModeRequested = false;
                     CommandCompleted?.Invoke(this, new CommandResult(packet.Code, isSuccess,
                         isSuccess ? "Mode lecteur mis à jour." : "Échec du réglage du mode."));
                     break;
