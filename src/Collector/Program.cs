@@ -37,7 +37,7 @@ internal static class Program
             picture.Save(previewImage);
             return 0;
         }
-        if (args is [var probeOptionPath, var probeIp, var probeOutput] && probeOptionPath == "--probe-reader")
+        if (args is [var probeOption, var probeIp, var probeOutput] && probeOption == "--probe-reader")
         {
             return ReaderProbe.Run(probeIp, probeOutput).GetAwaiter().GetResult();
         }

@@ -40,10 +40,10 @@ internal static class SelfTest
             Assert(Protocol.ManualFrame(new DateTime(2026, 1, 1, 0, 1, 2, 467)) ==
                 "<MAN 000000 00:01'02\"467 01 01 1 1526>\r\n",
                 "Trame MAN conforme à l'exemple Elite");
-            Assert(PowerProtocol.TryParse(new byte[] { 1, 44, 0, 100, 1, 44 }, 6, out var centidbm) &&
-                   centidbm.CurrentDbm == 30 &&
-                   centidbm.MinimumDbm == 10 && centidbm.MaximumDbm == 30 &&
-                   centidbm.Format == PowerWireFormat.TenthsDbmUInt16BigEndian,
+            Assert(PowerProtocol.TryParse(new byte[] { 1, 44, 0, 100, 1, 44 }, 6, out var tenthsDbm) &&
+                   tenthsDbm.CurrentDbm == 30 &&
+                   tenthsDbm.MinimumDbm == 10 && tenthsDbm.MaximumDbm == 30 &&
+                   tenthsDbm.Format == PowerWireFormat.TenthsDbmUInt16BigEndian,
                 "");
             Assert(PowerProtocol.BuildSetPayload(30, PowerWireFormat.TenthsDbmUInt16BigEndian)
                    .SequenceEqual(new byte[] { 1, 44 }),
@@ -159,7 +159,7 @@ internal static class SelfTest
                 {
                     byte[] requestBody = await request.Content!.ReadAsByteArrayAsync();
                     var requestRoot = JsonDocument.Parse(requestBody).RootElement;
-                    var publics = new Ed25519PublicKeyParameters(Convert.FromHexString(
+                    var requestKey = new Ed25519PublicKeyParameters(Convert.FromHexString(
                         requestRoot.GetProperty("publicKey").GetString()!), 0);
                     string requestTime = request.Headers.GetValues("X-Collector-Time").Single();
                     string requestNonce = request.Headers.GetValues("X-Collector-Nonce").Single();
@@ -167,7 +167,7 @@ internal static class SelfTest
                         $"POST\n{path}\n{id}\n{requestTime}\n{requestNonce}\n" +
                         $"{Convert.ToHexString(SHA256.HashData(requestBody)).ToLowerInvariant()}");
                     var verifier = new Ed25519Signer();
-                    verifier.Init(false, publics);
+                    verifier.Init(false, requestKey);
                     verifier.BlockUpdate(signedRequest, 0, signedRequest.Length);
                     Assert(verifier.VerifySignature(Convert.FromBase64String(
                         request.Headers.GetValues("X-Collector-Signature").Single())),
@@ -310,7 +310,7 @@ internal static class SelfTest
             }
 
             bool authorized = true;
-            using (var licenseRace = new RaceEngine(100, dir, epc => authorized, _ => 45))
+            using (var licenseRace = new RaceEngine(100, dir, _ => authorized, _ => 45))
             {
                 licenseRace.Start(now);
                 licenseRace.PinAuthorizations(["approved"]);
@@ -322,18 +322,18 @@ internal static class SelfTest
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
             using var elite = new UdpClient(new IPEndPoint(IPAddress.Loopback, isolatedPorts ? 0 : 3030));
-            var q = new Settings();
-            Assert(q.ListenPort == 2030 && q.ElitePort == 3030, "Ports par défaut 2030 / 3030");
+            var eliteSettings = new Settings();
+            Assert(eliteSettings.ListenPort == 2030 && eliteSettings.ElitePort == 3030, "Ports par défaut 2030 / 3030");
             if (isolatedPorts)
             {
-                q.ElitePort = ((IPEndPoint)elite.Client.LocalEndPoint!).Port;
+                eliteSettings.ElitePort = ((IPEndPoint)elite.Client.LocalEndPoint!).Port;
                 using var isolatedListen = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-                q.ListenPort = ((IPEndPoint)isolatedListen.Client.LocalEndPoint!).Port;
+                eliteSettings.ListenPort = ((IPEndPoint)isolatedListen.Client.LocalEndPoint!).Port;
             }
             using var live = new RaceEngine(100, dir, _ => true, _ => 45);
-            await using var decoder = new EliteDecoder(q, live, _ => { });
-            var endpoint = new IPEndPoint(IPAddress.Loopback, q.ListenPort);
-            await Send(new byte[] { 0x1B, 0x05 }); Assert(Encoding.ASCII.GetString(await Recv()).StartsWith("["), $"UDP écoute {q.ListenPort} et réponse {q.ElitePort}");
+            await using var decoder = new EliteDecoder(eliteSettings, live, _ => { });
+            var endpoint = new IPEndPoint(IPAddress.Loopback, eliteSettings.ListenPort);
+            await Send(new byte[] { 0x1B, 0x05 }); Assert(Encoding.ASCII.GetString(await Recv()).StartsWith("["), $"UDP écoute {eliteSettings.ListenPort} et réponse {eliteSettings.ElitePort}");
             using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
                 await client.SendAsync(new byte[] { 0x1B, 0x05 }, endpoint, timeout.Token);

@@ -471,8 +471,8 @@ internal sealed class RfidReaderClient : Peldevik.Collector.IReaderTransport
 
         // Top five bits of the PC word. Example: PC 3000h gives 6 words, so the EPC must be 24 hex
         // digits.
-        var user = (pcWord >> 11) & 0x1F;
-        if (user == 0 || epc.Length != user * 4) return false;
+        var words = (pcWord >> 11) & 0x1F;
+        if (words == 0 || epc.Length != words * 4) return false;
 
         // FFFF is rejected as a no-value marker; negative values down to -128 are accepted as
         // already signed.
