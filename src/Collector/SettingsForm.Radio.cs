@@ -65,7 +65,7 @@ internal sealed partial class SettingsForm
     private async Task ReadRegionAsync(int index)
     {
         if (readers == null) { MessageBox.Show(this, "Connectez d'abord les lecteurs, puis rouvrez Paramètres.", "Lecture de la région radio", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-        try { regionStatus[index].Text = "Lecture…"; regionStatus[index].ForeColor = Color.Silver; var value = await readers.ReadRegionAsync(index, closing.Token); SelectRegion(index, value); regionStatus[index].Text = RadioRegions.Describe(value); regionStatus[index].ForeColor = value == 4 ? Color.LightGreen : Color.Gold; }
+        try { regionStatus[index].Text = "Lecture…"; regionStatus[index].ForeColor = Color.Silver; var value = await readers.ReadRegionAsync(index, closing.Token); SelectRegion(index, value); regionStatus[index].Text = RadioRegions.Describe(value); regionStatus[index].ForeColor = value == RadioRegions.Europe ? Color.LightGreen : Color.Gold; }
         catch (OperationCanceledException) { } catch (Exception ex) when (ex is not OperationCanceledException) { regionStatus[index].Text = ex.Message; regionStatus[index].ForeColor = Color.Salmon; }
     }
 
@@ -82,7 +82,7 @@ internal sealed partial class SettingsForm
             if (answer != DialogResult.Yes) return;
             regionStatus[index].Text = $"Application de 0x{selected.Code:X2}…"; regionStatus[index].ForeColor = Color.Silver;
             var actual = await readers.SetRegionAsync(index, selected.Code, closing.Token); SelectRegion(index, actual);
-            regionStatus[index].Text = "Confirmée : " + RadioRegions.Describe(actual); regionStatus[index].ForeColor = actual == 4 ? Color.LightGreen : Color.Gold;
+            regionStatus[index].Text = "Confirmée : " + RadioRegions.Describe(actual); regionStatus[index].ForeColor = actual == RadioRegions.Europe ? Color.LightGreen : Color.Gold;
             log?.Invoke(settings.Readers[index].Name + " : région " + RadioRegions.Describe(actual) + ".");
         }
         catch (OperationCanceledException) { } catch (Exception ex) when (ex is not OperationCanceledException) { regionStatus[index].Text = ex.Message; regionStatus[index].ForeColor = Color.Salmon; }
@@ -97,7 +97,7 @@ internal sealed partial class SettingsForm
             var value = await readers.ReadModulationAsync(index, closing.Token);
             var details = readers.Snapshot()[index].ModulationDetails;
             modulationStatus[index].Text = $"{RadioModulation.Describe(value)} (0x{value:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
-            modulationStatus[index].ForeColor = value == 0 ? Color.LightGreen : Color.Gold;
+            modulationStatus[index].ForeColor = value == RadioModulation.HighSensitivity ? Color.LightGreen : Color.Gold;
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -114,11 +114,11 @@ internal sealed partial class SettingsForm
         try
         {
             modulationStatus[index].Text = "Application…"; modulationStatus[index].ForeColor = Color.Silver;
-            var actual = await readers.SetModulationAsync(index, 0, closing.Token);
+            var actual = await readers.SetModulationAsync(index, RadioModulation.HighSensitivity, closing.Token);
             var details = readers.Snapshot()[index].ModulationDetails;
-            modulationStatus[index].Text = (actual == 0 ? "Confirmé : " : "Non confirmé : ") + $"{RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
-            modulationStatus[index].ForeColor = actual == 0 ? Color.LightGreen : Color.Gold;
-            log?.Invoke(settings.Readers[index].Name + (actual == 0 ? " : mode Haute sensibilité confirmé." : $" : mode Haute sensibilité non confirmé, le lecteur indique 0x{actual:X2}."));
+            modulationStatus[index].Text = (actual == RadioModulation.HighSensitivity ? "Confirmé : " : "Non confirmé : ") + $"{RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
+            modulationStatus[index].ForeColor = actual == RadioModulation.HighSensitivity ? Color.LightGreen : Color.Gold;
+            log?.Invoke(settings.Readers[index].Name + (actual == RadioModulation.HighSensitivity ? " : mode Haute sensibilité confirmé." : $" : mode Haute sensibilité non confirmé, le lecteur indique 0x{actual:X2}."));
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) when (exception is not OperationCanceledException)

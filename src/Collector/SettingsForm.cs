@@ -66,7 +66,7 @@ internal sealed partial class SettingsForm : Form
             var regionLine = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Margin = new Padding(0) };
             region[i] = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 275 };
             region[i].Items.AddRange(RadioRegions.Known.Cast<object>().ToArray());
-            region[i].SelectedItem = RadioRegions.Known.First(item => item.Code == 4);
+            region[i].SelectedItem = RadioRegions.Known.First(item => item.Code == RadioRegions.Europe);
             var readRegion = Button("Relire", Color.FromArgb(49, 97, 146));
             var applyRegion = Button("Appliquer", Color.FromArgb(216, 177, 91), Color.FromArgb(20, 20, 20));
             regionStatus[i] = new Label { Text = readers == null ? "Connectez les lecteurs pour lire ou modifier." : "Lecture en attente", AutoSize = true, ForeColor = Color.Silver, Margin = new Padding(8, 7, 0, 0) };
