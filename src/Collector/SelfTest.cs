@@ -33,9 +33,9 @@ internal static class SelfTest
             Assert(settings.ManualTriggerEnabled && settings.ManualTriggerPort == "AUTO" &&
                    settings.ManualTriggerBaud == 115200,
                 "Contacteur manuel activé en AUTO à 115200 bauds");
-            Assert(Peldevik.Collector.ManualTrigger.IsTrigger("TRIGGER\r") &&
-                   Peldevik.Collector.ManualTrigger.IsTrigger(" trigger ") &&
-                   !Peldevik.Collector.ManualTrigger.IsTrigger("READY"),
+            Assert(ManualTrigger.IsTrigger("TRIGGER\r") &&
+                   ManualTrigger.IsTrigger(" trigger ") &&
+                   !ManualTrigger.IsTrigger("READY"),
                 "Commande série TRIGGER stricte et insensible à la casse");
             Assert(Protocol.ManualFrame(new DateTime(2026, 1, 1, 0, 1, 2, 467)) ==
                 "<MAN 000000 00:01'02\"467 01 01 1 1526>\r\n",
@@ -338,7 +338,7 @@ internal static class SelfTest
             {
                 await client.SendAsync(new byte[] { 0x1B, 0x05 }, endpoint, timeout.Token);
                 var status = await client.ReceiveAsync(timeout.Token);
-                Assert(status.Buffer[0] == (byte)'[', "STATUS retourne au port émetteur");
+                Assert(status.Buffer[0] == '[', "STATUS retourne au port émetteur");
             }
             await Send(new byte[] { 0x1B, 0x07 }); await Wait(() => live.Active); Assert(live.Active, "Commande START 1B07");
             live.Accept(Read(0) with { Time = DateTime.Now, Epc = "ABCD1234" });
@@ -380,7 +380,7 @@ internal static class SelfTest
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => send(request);
     }
 
-    private sealed class FakeReader : IReaderTransport, IDisposable
+    private sealed class FakeReader : IReaderTransport
     {
         public event EventHandler<ReaderStatus>? StatusChanged;
         public event EventHandler<TagObservation>? TagRead;

@@ -22,11 +22,11 @@ public sealed class Settings{
  public string InstallationId{get;set;}=Guid.NewGuid().ToString();
  public void Validate(){
   if(Readers.Length!=2)throw new ArgumentException("Deux configurations lecteurs sont requises.");
-  foreach(var r in Readers){bool bad=!IPv4(r.Ip)||r.Port is<1 or>65535||string.IsNullOrWhiteSpace(r.Name);if(bad)throw new ArgumentException("Nom, IPv4 ou port lecteur invalide.");}
+  foreach(var r in Readers){if(!IPv4(r.Ip)||r.Port is<1 or>65535||string.IsNullOrWhiteSpace(r.Name))throw new ArgumentException("Nom, IPv4 ou port lecteur invalide.");}
   // Duplicate IPs are refused only among enabled readers, so a disabled reader may share an
   // address. Parsing to IPAddress makes equal addresses match however they are written.
-  if(Readers.Where(r=>r.Enabled).GroupBy(r=>IPAddress.Parse(r.Ip)).Any(g=>g.Count()>1))throw new ArgumentException("Un lecteur ne peut être connecté deux fois (même IP).");bool badUdp=!IPv4(EliteIp)||ListenPort is<1 or>65535||ElitePort is<1 or>65535||ListenPort==ElitePort;
-  if(badUdp)throw new ArgumentException("Configuration UDP Elite invalide.");
+  if(Readers.Where(r=>r.Enabled).GroupBy(r=>IPAddress.Parse(r.Ip)).Any(g=>g.Count()>1))throw new ArgumentException("Un lecteur ne peut être connecté deux fois (même IP).");
+  if(!IPv4(EliteIp)||ListenPort is<1 or>65535||ElitePort is<1 or>65535||ListenPort==ElitePort)throw new ArgumentException("Configuration UDP Elite invalide.");
   // Accepts STA, BOX or B01 to B99; B00 and single digits such as B1 are rejected.
   if(!Regex.IsMatch(Loop,"^(STA|BOX|B(0[1-9]|[1-9][0-9]))$"))throw new ArgumentException("Boucle invalide.");
   if(LockMilliseconds is<100 or>300000)throw new ArgumentException("Lock time : 100 à 300000 ms.");
