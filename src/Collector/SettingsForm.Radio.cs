@@ -116,9 +116,10 @@ internal sealed partial class SettingsForm
             modulationStatus[index].Text = "Application…"; modulationStatus[index].ForeColor = Color.Silver;
             var actual = await readers.SetModulationAsync(index, RadioModulation.HighSensitivity, closing.Token);
             var details = readers.Snapshot()[index].ModulationDetails;
-            modulationStatus[index].Text = (actual == RadioModulation.HighSensitivity ? "Confirmé : " : "Non confirmé : ") + $"{RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
-            modulationStatus[index].ForeColor = actual == RadioModulation.HighSensitivity ? Color.LightGreen : Color.Gold;
-            log?.Invoke(settings.Readers[index].Name + (actual == RadioModulation.HighSensitivity ? " : mode Haute sensibilité confirmé." : $" : mode Haute sensibilité non confirmé, le lecteur indique 0x{actual:X2}."));
+            var confirmed = actual == RadioModulation.HighSensitivity;
+            modulationStatus[index].Text = (confirmed ? "Confirmé : " : "Non confirmé : ") + $"{RadioModulation.Describe(actual)} (0x{actual:X2})" + (string.IsNullOrWhiteSpace(details) ? "" : " · " + details);
+            modulationStatus[index].ForeColor = confirmed ? Color.LightGreen : Color.Gold;
+            log?.Invoke(settings.Readers[index].Name + (confirmed ? " : mode Haute sensibilité confirmé." : $" : mode Haute sensibilité non confirmé, le lecteur indique 0x{actual:X2}."));
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) when (exception is not OperationCanceledException)
